@@ -2,7 +2,7 @@
 # Builds, starts the licence server stand-in and runs each job in test mode.
 cd "$(dirname "$0")/.." && dotnet build -c Release -nologo -v q || exit 1
 T=$(mktemp -d) PORT=$(python3 -c 'import socket; s = socket.socket(); s.bind(("127.0.0.1", 0)); print(s.getsockname()[1])')
-python3 stubs/licence-server.py $PORT &> $T/server.log & trap "kill $!" EXIT; sleep 1
+python3 stubs/licence-server.py $PORT &> $T/server.log & trap "kill $!; rm -rf $T" EXIT; sleep 1
 pass=0 fail=0 ERR="ERROR This licence code is not valid." GX="mono bin/Release/net48/GxSetup.exe"
 run() { D=$T/$1; shift; $GX /test $D /server http://127.0.0.1:$PORT "$@"; rc=$?; R=$(cat $D/result.txt); }
 t() { if eval "$2"; then pass=$((pass+1)); else fail=$((fail+1)); echo "FAIL $1 (exit $rc): $R"; fi; }
