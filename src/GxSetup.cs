@@ -46,12 +46,12 @@ namespace GxSetup {
                 var log = new System.Text.StringBuilder();
                 // Keeps only start (p <= 0) and finish (p == 100) progress lines, so intermediate
                 // steps never reach the result file.
-                Action<string, int> log_ = (t, p) => { if (p <= 0 || p == 100) log.AppendLine(t); };
+                Action<string, int> progress = (t, p) => { if (p <= 0 || p == 100) log.AppendLine(t); };
                 try {
                     // Uninstall adds no version line, so its result holds only "OK" or the error.
                     if (flag("/uninstall")) Core.Uninstall();
-                    else if (flag("/update")) log.AppendLine("version " + Core.Update(log_));
-                    else log.AppendLine("version " + Core.Run(Core.NormCode(arg("/code") ?? ""), arg("/activation"), arg("/package"), log_));
+                    else if (flag("/update")) log.AppendLine("version " + Core.Update(progress));
+                    else log.AppendLine("version " + Core.Run(Core.NormCode(arg("/code") ?? ""), arg("/activation"), arg("/package"), progress));
                     // result.txt is written on both success and failure, so a test script can read
                     // it either way.
                     log.AppendLine("OK"); System.IO.File.WriteAllText(System.IO.Path.Combine(Core.TestRoot, "result.txt"), log.ToString());
